@@ -6,6 +6,7 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Runtime.ExceptionServices;
 using System.Threading;
 
@@ -468,9 +469,11 @@ namespace Keyence.AR.VncClient.Common
 
                     if (drawingTime != 0)
                     {
-                        // For example, 11 stored timestamps spanning 1000 ms give 11 * 1000 / 1000
-                        // = 11. A single timestamp gives a span of 0, so the result stays 0.
-                        fps = _drawingTimeList.Count * TIME_CONVERSION_FACTOR / drawingTime;
+                        // The rate counts the intervals between the timestamps: for example, 11
+                        // stored timestamps spanning 1000 ms are 10 intervals and give
+                        // 10 * 1000 / 1000 = 10. A single timestamp gives a span of 0, so the
+                        // result stays 0.
+                        fps = (_drawingTimeList.Count - 1) * TIME_CONVERSION_FACTOR / drawingTime;
                     }
                 }
                 Monitor.Exit(_syncDataLock);
@@ -625,20 +628,20 @@ namespace Keyence.AR.VncClient.Common
         /// <returns>Reduction ratio</returns>
         public static int GetReductionRatio(int binningType)
         {
-            // For example, Binning2 gives 2. A value outside the four listed types throws
+            // For example, OneQuarter gives 2. A value outside the four listed types throws
             // ArgumentOutOfRangeException.
             switch (binningType)
             {
-                case (int)VncImageBinningType.Binning1:
+                case (int)VncImageBinningType.None:
                     return 1;
 
-                case (int)VncImageBinningType.Binning2:
+                case (int)VncImageBinningType.OneQuarter:
                     return 2;
 
-                case (int)VncImageBinningType.Binning4:
+                case (int)VncImageBinningType.OneNinth:
                     return 3;
 
-                case (int)VncImageBinningType.Binning8:
+                case (int)VncImageBinningType.OneSixteenth:
                     return 4;
 
                 default:
@@ -683,7 +686,7 @@ namespace Keyence.AR.VncClient.Common
 
         /// <summary>Register head.</summary>
         /// <returns>True when success, false when not success.</returns>
-        public bool RegisterHead()
+        public unsafe bool RegisterHead()
         {
             // An already registered head returns at once without taking either lock.
             if (_headRegistered)
@@ -698,6 +701,13 @@ namespace Keyence.AR.VncClient.Common
                 // _syncObject. Taking them in the other order anywhere could deadlock against
                 // another instance.
                 Monitor.Enter(_syncObject);
+
+                // The control structure is kept from an earlier registration until CleanUp.
+                if (m_liveCtrl == null)
+                {
+                    m_liveCtrl = NativeMethods.sr600_create();
+                }
+                ++_srvConnections;
 
                 _headRegistered = true;
             }
@@ -928,6 +938,24 @@ namespace Keyence.AR.VncClient.Common
             Monitor.Exit(_syncDataLock);
         }
 
+        /// <summary>Create thread</summary>
+        /// <returns>True when the threads are started.</returns>
+        private bool CreateThread()
+        {
+            // Both end events stay set after Stop, so they are reset before the threads run.
+            _eventThreadEnd.Reset();
+            _eventPullRequestThreadEnd.Reset();
+
+            Monitor.Enter(_syncDataLock);
+            _vncThread = new Thread(Communicate) { IsBackground = true };
+            _pullRequestThread = new Thread(PullRequest) { IsBackground = true };
+            _vncThread.Start();
+            _pullRequestThread.Start();
+            Monitor.Exit(_syncDataLock);
+
+            return true;
+        }
+
         /// <summary>Stop VNC communication.</summary>
         private unsafe void DisconnectServer()
         {
@@ -1019,7 +1047,7 @@ namespace Keyence.AR.VncClient.Common
             // Passing false as the last argument applies the bank number display.
             switch (_displayBankNumber)
             {
-                case VncDisplayBankNumber.NotDisplay:
+                case VncDisplayBankNumber.AllBank:
                     NativeMethods.sr600_setCodePositionDisplayFlag(m_liveCtrl, BankNumber.kNotDraw, false);
                     break;
                 case VncDisplayBankNumber.Bank0:
@@ -1079,7 +1107,7 @@ namespace Keyence.AR.VncClient.Common
             // bank values.
             switch (_displayBurstNumber)
             {
-                case VncDisplayBankNumber.NotDisplay:
+                case VncDisplayBankNumber.AllBank:
                     NativeMethods.sr600_setCodePositionDisplayFlag(m_liveCtrl, BankNumber.kNotDraw, true);
                     break;
                 case VncDisplayBankNumber.Bank0:
@@ -1181,6 +1209,128 @@ namespace Keyence.AR.VncClient.Common
             }
         }
 
+        /// <summary>Communication thread function.</summary>
+        private unsafe void Communicate()
+        {
+            while (!_eventThreadEnd.WaitOne(0))
+            {
+                if (!_isConnected)
+                {
+                    if (NativeMethods.sr600_connect(m_liveCtrl, _ipAddress, _portNumber,
+                        VNC_CLIENT_MAJOR_VERSION, VNC_CLIENT_MINOR_VERSION, DEFAULT_CONNECTION_TIMEOUT))
+                    {
+                        Monitor.Enter(_syncDataLock);
+                        _isConnected = true;
+                        _connectTime.Restart();
+                        // The settings made while disconnected reach the reader now.
+                        CommunicationSettingUpdateImpl();
+                        Monitor.Exit(_syncDataLock);
+                        raise_Connected(this, EventArgs.Empty);
+                    }
+                    else
+                    {
+                        // The retry waits on the end event, so Stop does not wait for it.
+                        _eventThreadEnd.WaitOne(DEFAULT_CONNECTION_TIMEOUT);
+                    }
+                    continue;
+                }
+
+                UpdateDisplaySettings();
+                if (!NativeMethods.sr600_recvImage(m_liveCtrl, DEFAULT_COMMUNICATION_TIMEOUT))
+                {
+                    // A receive ended by Stop is not a lost connection.
+                    if (!_eventThreadEnd.WaitOne(0))
+                    {
+                        DisconnectServer();
+                        raise_Disconnected(this, EventArgs.Empty);
+                    }
+                    continue;
+                }
+
+                UpdateDrawingTime();
+                if (_isAutoUpdateImageArea)
+                {
+                    int top, left, width, height;
+                    NativeMethods.sr600_getImageArea(m_liveCtrl, &top, &left, &width, &height);
+                    var area = new Rectangle(left, top, width, height);
+                    if (area != _vncImageRect)
+                    {
+                        Monitor.Enter(_syncDataLock);
+                        _vncImageRect = area;
+                        Monitor.Exit(_syncDataLock);
+                        raise_ImageSizeChanged(this, new VncImageAreaEventArgs(area));
+                    }
+                }
+
+                if (_alternateImageEnabled)
+                {
+                    raise_AlternateImageUpdated(this, new VncAlternateImageEventArgs(CreateAlternateImage(false)));
+                }
+
+                if (_displayDecodeResult == VncDisplayDecodeResult.SucceededOnly && NativeMethods.sr600_getCodeInfo(m_liveCtrl) > 0)
+                {
+                    raise_DecodeSucceededImageReceived(this, EventArgs.Empty);
+                }
+
+                raise_Updated(this, EventArgs.Empty);
+            }
+
+            // Stop ends the connection, so that a later Start connects again.
+            DisconnectServer();
+        }
+
+        /// <summary>Convert a code position in the image area to the sensor's coordinates</summary>
+        /// <param name="info">[in] Code position in the image area</param>
+        /// <param name="top">[in] Top of the image area</param>
+        /// <param name="left">[in] Left of the image area</param>
+        /// <returns>Code position</returns>
+        private static VncCodePosition ConvertToVncCodePosition(_CODE_INFO info, int top, int left)
+        {
+            return new VncCodePosition
+            {
+                Point1 = new PointF(info.x1 + left, info.y1 + top),
+                Point2 = new PointF(info.x2 + left, info.y2 + top),
+                Point3 = new PointF(info.x3 + left, info.y3 + top),
+                Point4 = new PointF(info.x4 + left, info.y4 + top),
+                PointCenter = new PointF(info.cx + left, info.cy + top),
+            };
+        }
+
+        /// <summary>Create alternate image</summary>
+        /// <param name="lockImage">[in] True to copy the image under the image lock</param>
+        /// <returns>Copy of the current image, null when there is none</returns>
+        private unsafe AlternateImage CreateAlternateImage(bool lockImage)
+        {
+            AlternateImage alternateImage = null;
+            if (lockImage)
+            {
+                NativeMethods.sr600_lock(m_liveCtrl);
+            }
+            try
+            {
+                var image = NativeMethods.sr600_getColorImage(m_liveCtrl);
+                if (image != null)
+                {
+                    int width, height;
+                    NativeMethods.sr600_getColorImageSize(m_liveCtrl, &width, &height);
+                    // The bitmap over the image buffer is copied, so the copy outlives the buffer.
+                    using (var view = new Bitmap(width, height, width * 4, PixelFormat.Format32bppArgb, (IntPtr)image))
+                    {
+                        alternateImage = new AlternateImage(new Bitmap(view));
+                    }
+                }
+            }
+            finally
+            {
+                if (lockImage)
+                {
+                    NativeMethods.sr600_unlock(m_liveCtrl);
+                }
+            }
+
+            return alternateImage;
+        }
+
         /// <summary>Update communication settings</summary>
         private void CommunicationSettingUpdate()
         {
@@ -1202,15 +1352,38 @@ namespace Keyence.AR.VncClient.Common
                     // Auto format takes its parameters from the current view state, so it goes
                     // through its own update path.
                     return CommunicationSettingUpdateAuto(true);
-                case VncImageFormat.Bmp:
+                case VncImageFormat.Bitmap:
                 case VncImageFormat.Jpeg:
                 default:
-                    // Bmp and any value not listed are both sent as non-JPEG. Only Jpeg sets the
+                    // Bitmap and any value not listed are both sent as non-JPEG. Only Jpeg sets the
                     // JPEG flag.
                     var isJpeg = _imageFormat == VncImageFormat.Jpeg;
                     return NativeMethods.sr600_updateSetting(m_liveCtrl, _pullModeEnabled, isJpeg,
                         _imageQuality, _binningType, false);
             }
+        }
+
+        /// <summary>Communication update settings of Auto format</summary>
+        /// <param name="autoFormat">[in] True to let the reader send the smaller of raw and JPEG</param>
+        /// <returns>True when success, false when not success.</returns>
+        private unsafe bool CommunicationSettingUpdateAuto(bool autoFormat)
+        {
+            Monitor.Enter(_syncDataLock);
+            // No binning when zoomed past fit, else the largest reduction ratio that the view
+            // still shows at no more than one screen pixel a reduced pixel.
+            var ratio = 1;
+            while (!_isScaleFitOver && ratio < GetReductionRatio((int)VncImageBinningType.OneSixteenth)
+                && (ratio + 1) * _vncRatioToControl <= 1)
+            {
+                ++ratio;
+            }
+            // The binning types follow their ratios: None is 1, OneSixteenth is 4.
+            _binningType = ratio - 1;
+            var result = NativeMethods.sr600_updateSetting(m_liveCtrl, _pullModeEnabled, true,
+                _imageQuality, _binningType, autoFormat);
+            Monitor.Exit(_syncDataLock);
+
+            return result;
         }
 
         /// <summary>Is valid USB Id</summary>
@@ -1224,6 +1397,23 @@ namespace Keyence.AR.VncClient.Common
         #endregion
 
         #region Dispose
+
+        /// <summary>Finalizer</summary>
+        ~VncClientLib()
+        {
+            Dispose(false);
+        }
+
+        /// <summary>Unregister the head and free the SR control structure.</summary>
+        private unsafe void CleanUp()
+        {
+            UnregisterHead();
+            if (m_liveCtrl != null)
+            {
+                NativeMethods.sr600_destroy(m_liveCtrl);
+                m_liveCtrl = null;
+            }
+        }
 
         /// <summary>Destructor</summary>
         [HandleProcessCorruptedStateExceptions]
