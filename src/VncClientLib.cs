@@ -1369,8 +1369,8 @@ namespace Keyence.AR.VncClient.Common
         private unsafe bool CommunicationSettingUpdateAuto(bool autoFormat)
         {
             Monitor.Enter(_syncDataLock);
-            // No binning when zoomed past fit, else the largest reduction ratio that the view
-            // still shows at no more than one screen pixel a reduced pixel.
+            // No binning when zoomed past fit, else the largest reduction ratio r of 1 to 4 with
+            // r times the ratio to the control at most 1, so that the view loses no detail.
             var ratio = 1;
             while (!_isScaleFitOver && ratio < GetReductionRatio((int)VncImageBinningType.OneSixteenth)
                 && (ratio + 1) * _vncRatioToControl <= 1)

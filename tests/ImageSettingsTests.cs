@@ -1,6 +1,7 @@
 using Keyence.AR.VncClient.Common;
 using System;
 using System.Drawing;
+using System.Threading;
 using Xunit;
 
 namespace VncClient.Tests
@@ -84,9 +85,9 @@ namespace VncClient.Tests
                 reader.WaitForUpdates(3);
 
                 client.IsEnablePullMode = false;
-                System.Threading.Thread.Sleep(300);
+                Thread.Sleep(300);
                 var updates = reader.Updates;
-                System.Threading.Thread.Sleep(1000);
+                Thread.Sleep(1000);
                 Assert.Equal(updates, reader.Updates);
             }
         }

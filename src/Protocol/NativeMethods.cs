@@ -12,7 +12,7 @@ using System.Threading;
 namespace Keyence.AR.VncClient.Protocol
 {
     /// <summary>
-    /// SR600 protocol engine: connects to the reader, receives its images with the positions of
+    /// Protocol engine: connects to the reader, receives its images with the positions of
     /// the codes it read, and sends the image settings. Every function but sr600_create and
     /// WSACleanup takes the control structure first.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 namespace Keyence.AR.VncClient.Protocol
 {
     /// <summary>
-    /// SR600 control structure, allocated in unmanaged memory by sr600_create and freed by
+    /// Control structure of one connection, allocated in unmanaged memory by sr600_create and freed by
     /// sr600_destroy.
     /// </summary>
     [StructLayout(LayoutKind.Sequential)]
