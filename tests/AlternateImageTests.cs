@@ -15,9 +15,10 @@ namespace VncClient.Tests
             {
                 var client = reader.Client();
                 var alternates = 0;
+                Bitmap alternate = null;
                 client.AlternateImageUpdated += (sender, e) =>
                 {
-                    Assert.Equal(TestReader.Width, e.Alternate.Image.Width);
+                    alternate = e.Alternate.Image;
                     ++alternates;
                 };
                 reader.Started(client);
@@ -28,6 +29,7 @@ namespace VncClient.Tests
                 client.IsEnabledGetAlternateImage = true;
                 reader.WaitForUpdates(2);
                 Assert.True(alternates > 0);
+                Assert.Equal(TestReader.Width, alternate.Width);
                 var image = client.SaveStream().Image;
                 Assert.Equal(new Size(TestReader.Width, TestReader.Height), image.Size);
                 Assert.Equal(Color.FromArgb(TestReader.Gradient(30, 20), TestReader.Gradient(30, 20), TestReader.Gradient(30, 20)), image.GetPixel(30, 20));

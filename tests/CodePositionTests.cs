@@ -88,6 +88,7 @@ namespace VncClient.Tests
                 };
                 reader.Started(client);
                 reader.WaitForUpdates(4);
+                client.Stop();
 
                 Assert.Contains((true, 1), images);
                 Assert.Contains((false, 0), images);
