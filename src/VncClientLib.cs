@@ -444,7 +444,7 @@ namespace Keyence.AR.VncClient.Common
         /// <summary>
         /// Drawing image
         /// </summary>
-        public unsafe IntPtr Image => (IntPtr)(void*)NativeMethods.sr600_getColorImage(m_liveCtrl);
+        public unsafe IntPtr Image => (IntPtr)NativeMethods.sr600_getColorImage(m_liveCtrl);
 
         /// <summary>
         /// Image size
@@ -1191,11 +1191,9 @@ namespace Keyence.AR.VncClient.Common
                             // needing this lock will block.
                             DisconnectServer();
                             EventHandler handler = Disconnected;
-
-                            EventArgs e = EventArgs.Empty;
                             if (handler != null)
                             {
-                                handler(this, e);
+                                handler(this, EventArgs.Empty);
                             }
                         }
                         Monitor.Exit(_syncDataLock);
