@@ -822,7 +822,7 @@ namespace Keyence.AR.VncClient.Common
         /// <returns>Code position list.</returns>
         public unsafe List<VncCodePosition> GetCodeList()
         {
-            List<VncCodePosition> lstList = new List<VncCodePosition>();
+            List<VncCodePosition> codePositions = new List<VncCodePosition>();
 
             SR600Protocol* lptr = m_liveCtrl;
             if (lptr != null)
@@ -841,7 +841,7 @@ namespace Keyence.AR.VncClient.Common
                     {
                         // Each position is shifted by the top and left of the image area, which
                         // places it in full-sensor coordinates.
-                        lstList.Add(ConvertToVncCodePosition(*pValue,
+                        codePositions.Add(ConvertToVncCodePosition(*pValue,
                             _vncImageRect.Top, _vncImageRect.Left));
                         ++pValue;
                         --index;
@@ -849,7 +849,7 @@ namespace Keyence.AR.VncClient.Common
                 }
             }
 
-            return lstList;
+            return codePositions;
         }
 
         /// <summary>
